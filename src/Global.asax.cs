@@ -10,8 +10,6 @@ using NLog;
 
 using Newtonsoft.Json;
 
-using PelveBex.Parser;
-
 using PelveBex.EvilOfDarkness.Database;
 using PelveBex.EvilOfDarkness.Server.Core;
 using PelveBex.EvilOfDarkness.Protocol;

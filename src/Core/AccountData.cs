@@ -149,9 +149,9 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Core
             return DaoManager.Instance.Authentication.accountUserDao.ExistSerialCode( serialCode );
         }
 
-        internal static bool IsExistAccount( string account, bool onlyRelated = true )
+        internal static bool IsExistAccount( string account, bool onlyRelated = true, bool isIncludedTemporaryAccount = false )
         {
-            return DaoManager.Instance.Authentication.accountRelationshipDao.Exist( account, onlyRelated, false );
+            return DaoManager.Instance.Authentication.accountRelationshipDao.Exist( account, onlyRelated, isIncludedTemporaryAccount );
         }
 
         internal static bool IsExistAccount( ulong userId, eAccountRelation relationType )

@@ -13,7 +13,7 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Scheduler
     public sealed class ReloadServerConfigurationsJob : IJob
     {
         // ReloadServerConfigurationJob에서 사용
-        public void Execute(IJobExecutionContext context)
+        public System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             DateTime processStartDateTime = DateTime.MinValue;
             if (ServerStatusManager.Instance.logMeasuring)
@@ -28,6 +28,8 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Scheduler
                 TimeSpan time = DateTime.Now - processStartDateTime;
                 SchedulerManager.logger.Info(string.Format("<Time Measuring> : [Reload server configuration table], elapsedTimeMilliseconds = {0}ms", time.TotalMilliseconds));
             }
+
+            return System.Threading.Tasks.Task.CompletedTask;
         }
     }
 }

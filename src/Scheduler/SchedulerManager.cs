@@ -13,7 +13,7 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Scheduler
     {
         private static SchedulerManager instance = null;
         private static readonly object lockObject = new object();
-        private IScheduler scheduler = StdSchedulerFactory.GetDefaultScheduler();
+        private IScheduler scheduler = StdSchedulerFactory.GetDefaultScheduler().Result;
         public static readonly NLog.Logger logger = NLog.LogManager.GetLogger("WebApiApplication");
 
         public static SchedulerManager Instance

@@ -20,6 +20,7 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Service
     using PelveBex.EvilOfDarkness.Redis;
     using PelveBex.EvilOfDarkness.Server.Core;
     using PelveBex.EvilOfDarkness.Server.Authentication.Core;
+    using Version = PelveBex.EvilOfDarkness.Define.Version;
 
     sealed class CheckVersionService : Service<Request>
     {

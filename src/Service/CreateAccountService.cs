@@ -99,7 +99,7 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Service
 
                 // Facebook accounts are also marked as linked on the player record.
                 if (relationType == eAccountRelation.FaceBook)
-                    player.SetRelatedFacebookAccount(request.account, isLinked: true);
+                    player.SetRelatedFacebookAccount(request.account, updateDatabase: true);
             }
 
             // Stores the new account and player in the session so later requests in the same

@@ -52,7 +52,7 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Service
             }
 
             // Update sanctions
-            if (account.State != ePlayerLogState.Normal)
+            if (account.State != ePlayerState.eNormal)
             {
                 // While a sanction is still running, sign-in is refused and the state and end time
                 // are returned to the client.

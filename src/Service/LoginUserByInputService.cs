@@ -14,6 +14,7 @@ using PelveBex.EvilOfDarkness.Server.Core;
 using PelveBex.EvilOfDarkness.Define;
 using PelveBex.EvilOfDarkness.Protocol.Common.Define;
 using PelveBex.EvilOfDarkness.Protocol.Common;
+using PelveBex.EvilOfDarkness.Protocol.Common.Data;
 
 using PelveBex.EvilOfDarkness.Protocol.Authentication.LoginUserByInput;
 using PelveBex.EvilOfDarkness.Server.Authentication.Core;

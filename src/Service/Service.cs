@@ -25,6 +25,8 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Service
 		protected static readonly Logger logger = LogManager.GetLogger("Service");
 		protected static readonly Logger overTimeMeasuringLogger = LogManager.GetLogger("overtime");
 
+		protected const int Successful = 0;
+
 		protected static readonly bool logMeasuring =  bool.Parse(System.Configuration.ConfigurationManager.AppSettings.Get("logMeasuring"));
 
 		public abstract eProtocolCode ProtocolCode { get; }
@@ -189,7 +191,7 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Service
                 }
             }
 
-            GameSessionManager.Set(protocolAuthRequest.authenticationNumber.ToString(), session);
+            GameSessionManager.Set(accountData.SerialCode, session);
 
             return errorCode;
 		}
