@@ -33,6 +33,7 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication
                 // Web API routing is registered before the managers start, so the route table
                 // exists even if a later initializer throws.
                 GlobalConfiguration.Configure(WebApiConfig.Register);
+                ((System.Web.Routing.Route)System.Web.Routing.RouteTable.Routes["Default"]).RouteHandler = new SessionRouteHandler();
 
                 ServiceManager.Instance.Initialize();
 

@@ -35,7 +35,7 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Core
         {
             // Two draws of 31 bits each; the upper one is never 0, so neither is the number.
             lock (lockObject)
-                return ((ulong)this.random.Range(1, int.MaxValue) << 31) | (ulong)this.random.Range(0, int.MaxValue);
+                return ((ulong)(uint)this.random.Range(1, int.MaxValue) << 31) | (uint)this.random.Range(0, int.MaxValue);
         }
     }
 }

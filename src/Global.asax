@@ -1,0 +1,1 @@
+<%@ Application Codebehind="Global.asax.cs" Inherits="PelveBex.EvilOfDarkness.Server.Authentication.WebApiApplication" Language="C#" %>
