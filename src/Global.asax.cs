@@ -55,6 +55,8 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication
 
                 SchedulerManager.Instance.Initialize();
 
+                logger.Info("Start server succeeded.");
+
             }
             catch (System.Exception e)
             {
