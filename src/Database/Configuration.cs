@@ -76,9 +76,6 @@ namespace PelveBex.EvilOfDarkness.Database.Configuration
         /// </summary>
         public bool AllocateUserIDs(byte gameDatabaseId, int count, ref ulong beginId, ref ulong endId)
         {
-            if (count <= 0)
-                return false;
-
             var first = Convert.ToUInt64(Scalar("INSERT IGNORE INTO game_database (game_database_id) VALUES (@id);"
                 + " UPDATE game_database SET next_user_id = LAST_INSERT_ID(next_user_id) + @count WHERE game_database_id = @id;"
                 + " SELECT LAST_INSERT_ID();", "@id", gameDatabaseId, "@count", count));

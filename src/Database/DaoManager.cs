@@ -45,11 +45,7 @@ namespace PelveBex.EvilOfDarkness.Database
 
         private static string ConnectionString(string name)
         {
-            var setting = ConfigurationManager.ConnectionStrings[name];
-            if (setting == null)
-                throw new ConfigurationErrorsException("No connection string named " + name);
-
-            return setting.ConnectionString;
+            return ConfigurationManager.ConnectionStrings[name].ConnectionString;
         }
     }
 
