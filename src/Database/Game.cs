@@ -167,12 +167,16 @@ namespace PelveBex.EvilOfDarkness.Database.Game
 
         public void UpdatePlayerForAuthLogin(ulong userId, ulong authenticationNumber, DateTime lastLoginDatetime)
         {
-            UpdateLogin(userId, authenticationNumber, lastLoginDatetime);
+            Execute("UPDATE player SET authentication_number = @authenticationNumber, last_accessed_datetime = @lastLoginDatetime WHERE user_id = @userId",
+                "@userId", userId, "@authenticationNumber", authenticationNumber, "@lastLoginDatetime", lastLoginDatetime);
         }
 
+        /// <summary>
+        /// A sign-in by input records the same as one by authentication number.
+        /// </summary>
         public void UpdatePlayerForInputLogin(ulong userId, ulong authenticationNumber, DateTime lastLoginDatetime)
         {
-            UpdateLogin(userId, authenticationNumber, lastLoginDatetime);
+            UpdatePlayerForAuthLogin(userId, authenticationNumber, lastLoginDatetime);
         }
 
         public void UpdateAuthenticationNumber(ulong userId, ulong authenticationNumber)
@@ -189,12 +193,6 @@ namespace PelveBex.EvilOfDarkness.Database.Game
         public void UpdateRelatedFacebookAccount(ulong userId, string account)
         {
             Execute("UPDATE player SET related_account_facebook = @value WHERE user_id = @userId", "@userId", userId, "@value", account ?? string.Empty);
-        }
-
-        private void UpdateLogin(ulong userId, ulong authenticationNumber, DateTime lastLoginDatetime)
-        {
-            Execute("UPDATE player SET authentication_number = @authenticationNumber, last_accessed_datetime = @lastLoginDatetime WHERE user_id = @userId",
-                "@userId", userId, "@authenticationNumber", authenticationNumber, "@lastLoginDatetime", lastLoginDatetime);
         }
 
         private static TablePlayer Read(MySqlDataReader reader)
