@@ -607,7 +607,7 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Core
         private int ValidateEmailNamePattern( string name )
         {
             // Check pattern with regular expression.
-            string regexPattern = "^[0-9a-zA-Z]([-_.]?[0-9a-zA-Z])*@([-_.]?[0-9a-zA-Z])*.[0-9a-zA-Z]$";
+            string regexPattern = "^[0-9a-zA-Z]([-_.]?[0-9a-zA-Z])*@([-_.]?[0-9a-zA-Z])*\\.[0-9a-zA-Z]+$";
             var compiledRegex = new Regex( regexPattern );
 
             if( compiledRegex.IsMatch( name ) == false ) return 1021;

@@ -73,6 +73,8 @@ namespace Authentication.Tests
             Assert.Equal(0, create(2, email));
             Assert.Equal(2, Server.Scalar("SELECT relation_type FROM account_relationship WHERE account = @a", "@a", email));
             Assert.Equal(1021, create(2, "not-an-email"));
+            Assert.Equal(0, create(2, Server.UniqueName("mail.") + "@example.kr"));
+            Assert.Equal(1021, create(2, Server.UniqueName("mail.") + "@examplecom"));
             Assert.Equal(1021, create(1, "not-a-name"));
             Assert.Equal(0, create(1, name));
             Assert.Equal(1003, create(1, name));
