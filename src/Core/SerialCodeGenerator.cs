@@ -33,8 +33,6 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Core
         { 
             get
             {
-                // The lock guards only creation; Next and the cache queue have no lock of their
-                // own.
                 lock (lockObject)
                 {
                     if (singleton == null)
@@ -51,6 +49,7 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Core
             var result = string.Empty;
             // Tries at most 100 codes; if all already exist, the last one is returned even though
             // it is a duplicate.
+            lock (lockObject)
             for (int i = 0; i < 100; i++)
             {
                 if (this.cachePool.Count <= 0)

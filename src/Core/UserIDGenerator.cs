@@ -44,14 +44,17 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Core
 
         internal ulong Next(byte gameDatabaseId)
         {
-            var idCache = this.GetIdCache(gameDatabaseId);
-            if (idCache == null || idCache.Count <= 0)
-                idCache = this.GenerateIdCache(gameDatabaseId, defaultCacheCount);
+            lock (lockObject)
+            {
+                var idCache = this.GetIdCache(gameDatabaseId);
+                if (idCache == null || idCache.Count <= 0)
+                    idCache = this.GenerateIdCache(gameDatabaseId, defaultCacheCount);
 
-            // The database id goes into the top 6 bits and the upper 6 bits of the reserved id are
-            // dropped; e.g. database 1 and id 42 give 2^58 + 42.
-            var result = (((ulong)gameDatabaseId) << 58) | (idCache.Dequeue() << 6 >> 6);
-            return result;
+                // The database id goes into the top 6 bits and the upper 6 bits of the reserved id are
+                // dropped; e.g. database 1 and id 42 give 2^58 + 42.
+                var result = (((ulong)gameDatabaseId) << 58) | (idCache.Dequeue() << 6 >> 6);
+                return result;
+            }
         }        
 
         internal static int DefaultCacheCount 

@@ -1,7 +1,9 @@
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 using PelveBex.EvilOfDarkness.Protocol.Common;
 using PelveBex.EvilOfDarkness.Protocol.Common.Define;
+using PelveBex.EvilOfDarkness.Server.Authentication.Core;
 using Xunit;
 using Version = PelveBex.EvilOfDarkness.Define.Version;
 
@@ -116,6 +118,18 @@ namespace Authentication.Tests
             Server.Scalar("UPDATE account_user SET sanctions_end_datetime = @end WHERE serial_code = @s", "@s", serialCode, "@end", DateTime.Now.AddMinutes(-1));
             Server.Ok(Server.NewSession(), eProtocolCode.eProtocolCodeLogin, new { account = serialCode, accountRelation = 0 });
             Assert.Equal((sbyte)0, Server.Scalar("SELECT state FROM account_user WHERE serial_code = @s", "@s", serialCode));
+        }
+
+        [Fact]
+        public void ConcurrentCallsGetDistinctSerialCodesAndUserIds()
+        {
+            Server.NewSession(); // starts the managers
+            Func<Func<object>, int, int> distinct = (next, count) => Enumerable.Range(0, 8)
+                .Select(t => Task.Run(() => Enumerable.Range(0, count).Select(i => next()).ToList())).ToArray()
+                .SelectMany(task => task.Result).Distinct().Count();
+
+            Assert.Equal(8000, distinct(() => SerialCodeGenerator.Instance.Next(), 1000));
+            Assert.Equal(80000, distinct(() => UserIDGenerator.Instance.Next(0), 10000));
         }
     }
 }
