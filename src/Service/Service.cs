@@ -90,9 +90,11 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Service
 					processStartDateTime = DateTime.Now;
 				}
 
-				SetupCache(session, request);
+				int errorCode = SetupCache(session, request);
+				if (errorCode != 0)
+					return ResponseError(errorCode);
 
-				int errorCode = CheckProtocol(protocol);
+				errorCode = CheckProtocol(protocol);
 				if (errorCode != 0)
 					return ResponseError(errorCode);
 

@@ -128,6 +128,7 @@ namespace Authentication.Tests
             Assert.Equal(false, Server.Scalar("SELECT related FROM account_relationship WHERE account = @n", "@n", name));
             Assert.Equal("", Server.Scalar("SELECT related_account_facebook FROM player WHERE authentication_number = @a", "@a", (ulong)unrelated["authenticationNumber"]));
             Assert.Equal(1016, Server.Post(session, eProtocolCode.eProtocolCodeRelateAccount, new { relationType = 0, account = name, relate = true }).resultCode);
+            Assert.Equal(1011, Server.Post(Server.NewSession(), eProtocolCode.eProtocolCodeRelateAccount, new { authenticationNumber = 1, relationType = 1, account = name, relate = true }).resultCode);
         }
 
         [Fact]
