@@ -116,9 +116,8 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Service
             if (account == null)
                 return (int)eAuthenticationResult.NoSerialCode;
 
-            // Server time is sent in UTC.
             response = new Response(account.SerialCode, account.AuthenticationNumber, account.Nickname
-                , gameServers, recommendGameServerIndex, chattingServers, partyServers, occupationServers, rankingServers, DateTime.UtcNow);
+                , gameServers, recommendGameServerIndex, chattingServers, partyServers, occupationServers, rankingServers, DateTime.Now);
 
             return Successful;
         }

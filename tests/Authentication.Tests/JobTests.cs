@@ -101,6 +101,7 @@ namespace Authentication.Tests
 
             Assert.Equal((string)created["serialCode"], (string)content["serialCode"]);
             Assert.Equal("tablet", Server.Scalar("SELECT device_model FROM account_user WHERE serial_code = @s", "@s", (string)created["serialCode"]));
+            Assert.Equal(DateTimeKind.Local, ((DateTime)content["serverDatetime"]).Kind);
             Assert.Equal(1011, Server.Post(Server.NewSession(), eProtocolCode.RequestLoginUserByAuthNumber, new { authenticationNumber = 1 }).resultCode);
         }
 
