@@ -45,8 +45,7 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Controllers
                 }
 
                 // Needs ASP.NET session state to be enabled for Web API; otherwise
-                // HttpContext.Current.Session is null and the catch below turns this into a null
-                // response.
+                // HttpContext.Current.Session is null and the catch below turns this into error 607.
                 var session = this.GetSession(HttpContext.Current.Session);
                 Debug.Assert(session != null);
                 if (session == null)
@@ -79,7 +78,7 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Controllers
                 Debug.Assert(responseContent != null);
 
                 if (responseContent == null)
-                    return new ResponseContent(eProtocolCode.EOD_AUTH_LOGIN, 621).Protocol;
+                    return new ResponseContent(protocol.protocolCode, 621).Protocol;
 
                 resultProtocol = responseContent.Protocol;
             }
@@ -88,9 +87,9 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Controllers
                 var log = "Post process error : " + e.Message;
                 logger.Error(log);
                 logger.Error(e.StackTrace);
+                resultProtocol = new ResponseContent(protocol.protocolCode, 607).Protocol;
             }
 
-            // Null when an exception was caught.
             return resultProtocol;
         }
 
