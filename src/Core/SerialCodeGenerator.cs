@@ -111,8 +111,8 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Core
             {
                 // The upper bound is taken as exclusive here so the index stays within the 36
                 // characters.
-                var rendomCharacterIndex = random.Range(0, SerialCodeCharacterSet.Length);
-                stringBuilder.Append(SerialCodeCharacterSet[rendomCharacterIndex]);
+                var randomCharacterIndex = random.Range(0, SerialCodeCharacterSet.Length);
+                stringBuilder.Append(SerialCodeCharacterSet[randomCharacterIndex]);
             }
 
             return stringBuilder.ToString();

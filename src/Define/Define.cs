@@ -59,7 +59,7 @@ namespace PelveBex.EvilOfDarkness.Define
         public const int NoVersionInfo = 1001;
         public const int VersionMismatch = 1002;
         public const int IdAlreadyExists = 1003;
-        public const int CanntGenerateSerialCode = 1004;
+        public const int CannotGenerateSerialCode = 1004;
         public const int InvalidAuthenticationNumber = 1005;
         public const int FailToCreateAccount = 1006;
         public const int SerialCodeEmpty = 1007;
@@ -83,7 +83,7 @@ namespace PelveBex.EvilOfDarkness.Define
     {
         public static class eGateServerResult
         {
-            public const int FailGloabServerConnect = 4001;
+            public const int FailGlobalServerConnect = 4001;
             public const int GatewayError = 4002;
         }
     }

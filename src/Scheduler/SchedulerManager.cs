@@ -32,7 +32,7 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Scheduler
 
         public void Initialize()
         {
-            RegisterScheduleRealoadServerDatasciprts();
+            RegisterScheduleReloadServerConfigurations();
         }
 
         public void Shutdown()
@@ -40,7 +40,7 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Scheduler
             scheduler.Shutdown();
         }
 
-        private void RegisterScheduleRealoadServerDatasciprts()
+        private void RegisterScheduleReloadServerConfigurations()
         {
             // ReloadServerConfigurationJob에서 사용
             var reloadJob = JobBuilder.Create<ReloadServerConfigurationsJob>()

@@ -53,7 +53,7 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Service
             }
 
             if (string.IsNullOrWhiteSpace(serialCode))
-                return ResponseError(eAuthenticationResult.CanntGenerateSerialCode);
+                return ResponseError(eAuthenticationResult.CannotGenerateSerialCode);
 
             if (result != Successful)
                 return ResponseError(result);
@@ -162,7 +162,7 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Service
                 HttpWebRequest httpWebRequest = WebRequest.Create(url) as HttpWebRequest;
                 Debug.Assert(httpWebRequest != null);
                 if (httpWebRequest == null)
-                    return (int)Header.eGateServerResult.FailGloabServerConnect;
+                    return (int)Header.eGateServerResult.FailGlobalServerConnect;
 
                 httpWebRequest.Method = "GET";
 

@@ -87,7 +87,7 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Service
                 }
             }
 
-            CheckDataConsistancy(account);
+            CheckDataConsistency(account);
 
             int recommendGameServerIndex;
             NetworkAddress[] gameServers = player.GetEnableGameServers(out recommendGameServerIndex);
@@ -100,14 +100,14 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Service
             account.UpdateByAuthNumber(request.platformType, request.deviceModel, request.deviceOs);
             
             Response response;
-            result = MaksResponse(account, gameServers, recommendGameServerIndex, chattingServers, partyServers, occupationServers, rankingServers, out response);
+            result = MakeResponse(account, gameServers, recommendGameServerIndex, chattingServers, partyServers, occupationServers, rankingServers, out response);
             if (Successful != result)
                 return ResponseError(result);
 
             return this.ResponseSuccess(response);
         }
 
-        private int MaksResponse(AccountData account, NetworkAddress[] gameServers, int recommendGameServerIndex
+        private int MakeResponse(AccountData account, NetworkAddress[] gameServers, int recommendGameServerIndex
             , NetworkAddress[] chattingServers, NetworkAddress[] partyServers, NetworkAddress[] occupationServers
             , NetworkAddress[] rankingServers, out Response response)
         {
@@ -123,7 +123,7 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Service
         }
         
 
-        private void CheckDataConsistancy(AccountData account)
+        private void CheckDataConsistency(AccountData account)
         {
             Debug.Assert(account != null);
             if (account == null)

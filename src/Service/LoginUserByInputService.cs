@@ -121,7 +121,7 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Service
             }
 
             // 계정과 유저 데이터 정합성 체크
-            CheckDataConsistancy(account, playerData);
+            CheckDataConsistency(account, playerData);
 
             int recommendServerIndex = 0;
             var gameServers = playerData.GetEnableGameServers(out recommendServerIndex);
@@ -185,7 +185,7 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Service
             return 0;
         }
 
-        private void CheckDataConsistancy(AccountData account, PlayerData player)
+        private void CheckDataConsistency(AccountData account, PlayerData player)
         {            
             Debug.Assert(account != null);
             if (account == null) return;

@@ -275,8 +275,8 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Service
 
 		void SetupAllService()
 		{
-            System.Reflection.Assembly currentAssemply = typeof(IService).Assembly;
-            Type[] types = currentAssemply.GetTypes().Where(type => type != typeof(IService) && typeof(IService).IsAssignableFrom(type) && !type.IsAbstract).ToArray();
+            System.Reflection.Assembly currentAssembly = typeof(IService).Assembly;
+            Type[] types = currentAssembly.GetTypes().Where(type => type != typeof(IService) && typeof(IService).IsAssignableFrom(type) && !type.IsAbstract).ToArray();
 			foreach (Type type in types)
 			{
 				IService service = (IService)Activator.CreateInstance(type);
