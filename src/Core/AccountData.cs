@@ -562,7 +562,7 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Core
             // New players start with zero counters and MySQL minimum dates; only the join time is
             // set to the current UTC time.
             var databasePlayer = new TablePlayer( UserId, this.AuthenticationNumber, nickname,
-                0u, (sbyte)0, 0, 0, 0L, (sbyte)0, 0, 0, 0, (sbyte)0, 0, (sbyte)0,
+                0u, 0, 0, 0, 0L, 0, 0, 0, 0, 0, 0, 0,
                 TimeUtility.MySQL.DateTimeMinimum, 0ul, true, 0ul, TimeUtility.MySQL.DateTimeMinimum,
                 0ul, 0, 0, 0ul, false, TimeUtility.MySQL.DateTimeMinimum, TimeUtility.MySQL.DateTimeMinimum,
                 string.Empty, DateTime.UtcNow );

@@ -123,10 +123,10 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Service
 
             // An empty or blank serial code gives no response object, only the error result.
             if (String.IsNullOrEmpty(serialCode) || string.IsNullOrWhiteSpace(serialCode))
-                return (int)eAuthenticationResult.SerialCodeEmpty;
+                return eAuthenticationResult.SerialCodeEmpty;
 
             if (!Identifier.IsValidAuthenticationNumber(authenticationNumber))
-                return (int)eAuthenticationResult.InvalidUid;
+                return eAuthenticationResult.InvalidUid;
 
             response = new Response(serialCode, authenticationNumber);
 
@@ -162,19 +162,19 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Service
                 HttpWebRequest httpWebRequest = WebRequest.Create(url) as HttpWebRequest;
                 Debug.Assert(httpWebRequest != null);
                 if (httpWebRequest == null)
-                    return (int)Header.eGateServerResult.FailGlobalServerConnect;
+                    return Header.eGateServerResult.FailGlobalServerConnect;
 
                 httpWebRequest.Method = "GET";
 
                 HttpWebResponse httpWebResponse = httpWebRequest.GetResponse() as HttpWebResponse;
                 Debug.Assert(httpWebResponse != null);
                 if (httpWebResponse == null)
-                    return (int)Header.eGateServerResult.GatewayError;
+                    return Header.eGateServerResult.GatewayError;
 
                 Stream responseStream = httpWebResponse.GetResponseStream();
                 Debug.Assert(responseStream != null);
                 if (responseStream == null)
-                    return (int)Header.eGateServerResult.GatewayError;
+                    return Header.eGateServerResult.GatewayError;
 
                 using (StreamReader readStream = new StreamReader(responseStream, Encoding.UTF8))
                 {

@@ -114,7 +114,7 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Service
             response = null;
             Debug.Assert(account != null);
             if (account == null)
-                return (int)eAuthenticationResult.NoSerialCode;
+                return eAuthenticationResult.NoSerialCode;
 
             response = new Response(account.SerialCode, account.AuthenticationNumber, account.Nickname
                 , gameServers, recommendGameServerIndex, chattingServers, partyServers, occupationServers, rankingServers, DateTime.Now);
