@@ -86,13 +86,11 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Core
                 try
                 {
                     var random = new PelveBex.Random();
-                    var list = new List<string>(DefaultCacheCount);
 
                     for (int i = 0; i < DefaultCacheCount; i++)
                     {
                         var serialCode = this.GenerateSerialCode(random);
 
-                        list.Add(serialCode);
                         this.cachePool.Enqueue(serialCode);
                     }
                 }

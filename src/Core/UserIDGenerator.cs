@@ -52,8 +52,7 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Core
 
                 // The database id goes into the top 6 bits and the upper 6 bits of the reserved id are
                 // dropped; e.g. database 1 and id 42 give 2^58 + 42.
-                var result = (((ulong)gameDatabaseId) << 58) | (idCache.Dequeue() << 6 >> 6);
-                return result;
+                return (((ulong)gameDatabaseId) << 58) | (idCache.Dequeue() << 6 >> 6);
             }
         }        
 
