@@ -7,6 +7,7 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Controllers
     using System.Web.SessionState;
     using System.Web.Http;
     using NLog;
+    using PelveBex.EvilOfDarkness.Define;
     using PelveBex.EvilOfDarkness.Protocol.Common;
     using PelveBex.EvilOfDarkness.Protocol.Common.Define;
     using PelveBex.EvilOfDarkness.Server.Authentication.Service;
@@ -49,7 +50,7 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Controllers
                 var session = this.GetSession(HttpContext.Current.Session);
                 Debug.Assert(session != null);
                 if (session == null)
-                    return new ResponseContent(protocol.protocolCode, 10105).Protocol;
+                    return new ResponseContent(protocol.protocolCode, eAuthenticationResult.CannotFindCurrentAccountInfo).Protocol;
 
                 /* Content 부분 파서 */
                 {

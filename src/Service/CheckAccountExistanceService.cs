@@ -38,7 +38,7 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Service
             // compiled out.
             Debug.Assert(!String.IsNullOrEmpty(request.account));
             if (String.IsNullOrEmpty(request.account))
-                return ResponseError(1021);
+                return ResponseError(eGeneralResult.InvalidParameters);
 
             // Read but not used to decide existence; the check below depends only on the request.
             AccountData accountData = session.GetData<AccountData>("AccountData");

@@ -53,11 +53,11 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Service
         
         internal override IResponseContent Process(GameSession session, Request request)
         {
-            int errorCode = 0;
+            int errorCode = Successful;
 
             Debug.Assert(!string.IsNullOrEmpty(request.account));
 			if (string.IsNullOrEmpty(request.account))
-				return ResponseError(1021);
+				return ResponseError(eGeneralResult.InvalidParameters);
 
             AccountData account = null;
 
@@ -69,14 +69,14 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Service
                     {
                         account = AccountData.GetBySerialCode(request.account);
                         if (account == null)
-                            return ResponseError(1011);
+                            return ResponseError(eAuthenticationResult.NoSerialCode);
                     }
                     break;
                 default:
                     {
                         var accountRelationship = AccountData.GetAccountRelationship(request.account);
                         if (accountRelationship == null)
-                            return ResponseError(1011);
+                            return ResponseError(eAuthenticationResult.NoSerialCode);
 
                         if ((int)targetServerRelationType != accountRelationship.relationType)
                             return ResponseError(1016);
@@ -86,7 +86,7 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Service
 
                         account = AccountData.GetByUserId(accountRelationship.userId);
                         if (account == null)
-                            return ResponseError(1011);
+                            return ResponseError(eAuthenticationResult.NoSerialCode);
                     }
                     break;
             }
@@ -167,7 +167,7 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Service
 
             Response response;
             errorCode = MakeResponse(account, gameServers, recommendServerIndex, chattingServers, partyServers, occupationWarServers, rankingServers, out response);
-            if (errorCode != 0)
+            if (errorCode != Successful)
                 return ResponseError(errorCode);
 
             return ResponseSuccess(response);
@@ -179,10 +179,10 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Service
 
             Debug.Assert(account != null);
             if (account == null)
-                return 1011;
+                return eAuthenticationResult.NoSerialCode;
 
             response = new Response(account.SerialCode, account.AuthenticationNumber, account.Nickname, gameServers, recommendGameServerIndex, chattingServers, partyServers, occupationWarServers, rankingServers, DateTime.Now);
-            return 0;
+            return Successful;
         }
 
         private void CheckDataConsistency(AccountData account, PlayerData player)

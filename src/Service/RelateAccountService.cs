@@ -47,7 +47,7 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Service
 
         internal override IResponseContent Process(GameSession session, Request request)
         {
-            int errorCode = 0;
+            int errorCode = Successful;
 
             eAccountRelation relationType = (eAccountRelation)request.relationType;
 			if (relationType == eAccountRelation.eAccountRelationNone)
@@ -56,7 +56,7 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Service
             AccountData account = session.GetData<AccountData>("AccountData");
             Debug.Assert(account != null);
             if (account == null)
-                return ResponseError(10105);
+                return ResponseError(eAuthenticationResult.CannotFindCurrentAccountInfo);
             
             PlayerData playerData = session.GetData<PlayerData>("PlayerData");
             if (playerData == null ||
@@ -73,11 +73,11 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Service
             Debug.Assert(Player.IsValidID(account.UserId));
             if (Player.IsValidID(account.UserId) == false)
             {
-                return ResponseError(1023);
+                return ResponseError(eAuthenticationResult.InvalidUid);
             }
 
             errorCode = account.Validate(request.account, relationType);
-            if (errorCode != 0)
+            if (errorCode != Successful)
             {
                 return ResponseError(errorCode);
             }
@@ -85,7 +85,7 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Service
             if (request.relate == true)
             {
                 errorCode = account.Relate(request.account, relationType, account.UserId);
-                if (errorCode != 0)
+                if (errorCode != Successful)
                 {
                     return ResponseError(errorCode);
                 }
@@ -97,7 +97,7 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Service
             else
             {
                 errorCode = account.Unrelate(request.account, relationType, account.UserId);
-                if (errorCode != 0)
+                if (errorCode != Successful)
                 {
                     return ResponseError(errorCode);
                 }
@@ -142,7 +142,7 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Service
 
             Response response;
             errorCode = MakeResponse(account.SerialCode, authenticationNumber, out response);
-            if (errorCode != 0)
+            if (errorCode != Successful)
                 return ResponseError(errorCode);
 
             return ResponseSuccess(response);
@@ -154,14 +154,14 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Service
 
             Debug.Assert(!string.IsNullOrEmpty(serialCode));
 			if (string.IsNullOrEmpty(serialCode))
-				return 1011;
+				return eAuthenticationResult.NoSerialCode;
 
             Debug.Assert(Identifier.IsValidAuthenticationNumber(authenticationNumber));
 			if (Identifier.IsValidAuthenticationNumber(authenticationNumber) == false)
-				return 1023;
+				return eAuthenticationResult.InvalidUid;
 
 			response = new Response(serialCode, authenticationNumber);
-			return 0;
+			return Successful;
         }
     }
 }

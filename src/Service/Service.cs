@@ -91,11 +91,11 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Service
 				}
 
 				int errorCode = SetupCache(session, request);
-				if (errorCode != 0)
+				if (errorCode != Successful)
 					return ResponseError(errorCode);
 
 				errorCode = CheckProtocol(protocol);
-				if (errorCode != 0)
+				if (errorCode != Successful)
 					return ResponseError(errorCode);
 
 				response = Process(session, request);
@@ -122,7 +122,7 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Service
 			if (protocol.protocolCode != ProtocolCode) return 609;
 			if (protocol.version != ProtocolVersion) return 603;			
 
-			return 0;
+			return Successful;
 		}
 		
         /// <summary>
@@ -133,8 +133,8 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Service
         /// <returns></returns>
 		internal IResponseContent ResponseSuccess<TResponse>(TResponse response)
 		{
-			logger.Info(string.Format("[Response Success] ProtocolCode = [{0}], ErrorCode = [{1}]", ProtocolCode, 0));
-			return new ResponseContent(ProtocolCode, 0, ProtocolVersion, response);
+			logger.Info(string.Format("[Response Success] ProtocolCode = [{0}], ErrorCode = [{1}]", ProtocolCode, Successful));
+			return new ResponseContent(ProtocolCode, Successful, ProtocolVersion, response);
 		}
 
         /// <summary>
@@ -160,9 +160,9 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Service
 		{
 			Debug.Assert(session != null);
 			if (session == null)
-                return 10105;
+                return eAuthenticationResult.CannotFindCurrentAccountInfo;
             
-            int errorCode = 0;
+            int errorCode = Successful;
 
             var protocolAuthRequest = (request as ProtocolAuthRequest);
             if (protocolAuthRequest == null)
@@ -176,7 +176,7 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Service
             {
                 accountData = AccountData.GetByAuthenticationNumber(protocolAuthRequest.authenticationNumber);
                 if (accountData == null)
-                    return 1011;                
+                    return eAuthenticationResult.NoSerialCode;                
 
                 session.SetData("AccountData", accountData);
             }
