@@ -67,20 +67,20 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Core
         /// </summary>
         internal static ulong GenerateAuthenticationNumber()
         {
-            var num = 0ul;
+            var authenticationNumber = 0ul;
 
             for( var i = 0; i < 100; i++ )
             {
-                num = AuthenticationNumberGenerator.Instance.Next();
+                authenticationNumber = AuthenticationNumberGenerator.Instance.Next();
 
                 // Retry when the number is already in use.
-                if( IsExistAuthenticationNumber( num ) == false )
+                if( IsExistAuthenticationNumber( authenticationNumber ) == false )
                 {
                     break;
                 }
             }
 
-            return num;
+            return authenticationNumber;
         }
 
         internal static TableAccountRelationship GetAccountRelationship( string account )

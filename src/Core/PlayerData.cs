@@ -469,7 +469,7 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Core
 
             this.DeletableFriendCount = databaseData.deletableFriendCount;
 
-            this.LastAccessedDateTime = databaseData.lastAccessedDatetime; ;
+            this.LastAccessedDateTime = databaseData.lastAccessedDatetime;
             this.LastPlayedCharacter = databaseData.lastPlayedCharacter;
 
             this.EnableToChangeNickname = databaseData.enableToChangeNickname;
