@@ -49,13 +49,16 @@ namespace PelveBex.EvilOfDarkness.Server.Authentication.Core
             var result = string.Empty;
             // Tries at most 100 codes; if all already exist, the last one is returned even though
             // it is a duplicate.
-            lock (lockObject)
             for (int i = 0; i < 100; i++)
             {
-                if (this.cachePool.Count <= 0)
-                    this.GenerateSerialCodeCache();
+                // Only the queue is locked; the database check runs outside the lock.
+                lock (lockObject)
+                {
+                    if (this.cachePool.Count <= 0)
+                        this.GenerateSerialCodeCache();
 
-                result = this.cachePool.Dequeue();
+                    result = this.cachePool.Dequeue();
+                }
 
                 if (this.accountUserDao.ExistSerialCode(result) == false)
                     break;
